@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using HarmonyLib;
-using SoundImplementation;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
