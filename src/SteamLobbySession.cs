@@ -52,7 +52,7 @@ namespace RoundsP2P.Plugin
                 PrototypeOptions options=_plugin.StartSteamHost(_room);
                 // Only a member of this lobby may open the tunnel to the hosted room.
                 _transport=SteamDatagramTransport.CreateHost(options.MasterPort,options.GamePort,IsMember,OnConnected,OnClosed,Log,Token);
-                if(_lobby.m_SteamID!=0) Status="Лобби создано, запускается игровая комната…";
+                Status="Лобби создано, запускается игровая комната…";
             }
             catch(Exception error){Fail(error.Message);}
         }

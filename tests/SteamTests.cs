@@ -86,7 +86,7 @@ public class SteamTests
     [Fact]
     public void Online_without_steam_settings_says_steam_is_unavailable()
     {
-        using var game = new GameProcess(GameProcess.NewFolder(), null);
+        using var game = new GameProcess(GameProcess.NewFolder(), new Dictionary<string, string> { ["STEAM_STANDIN_DIR"] = "" });
         game.Send("wait 1"); game.Send("click ONLINE"); game.Send("wait 0.3"); game.Send("click Создать лобби");
         Assert.True(game.WaitForTrace("steam_error"), game.Stdout);
         Assert.Contains("Steam недоступен", game.Trace);

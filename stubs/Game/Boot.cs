@@ -27,8 +27,7 @@ public static class GameBoot
         ListMenu list=menuObject.AddComponent<ListMenu>();
         list.m_bar=(RectTransform)Ui("Bar",menuObject.transform).transform;
         MainMenuHandler main=menuObject.AddComponent<MainMenuHandler>();
-        Transform grid;
-        main.MainMenu=Page("Main",menuObject,out grid);
+        main.MainMenu=Page("Main",menuObject,out Transform grid);
         Btn(grid,"ONLINE",null).gameObject.AddComponent<CheckUserPrivilegeButton>();
         Btn(grid,"SANDBOX",main.PlaySandbox);
         ListMenuPage options=Page("Options",menuObject,out Transform optionsGrid);
@@ -45,22 +44,23 @@ public static class GameBoot
         GameObject input=Ui("Input",console.transform);input.SetActive(false);
         TMP_InputField field=input.AddComponent<TMP_InputField>();
         // The console keeps the game's own default font, which has Latin letters only.
-        field.textComponent=Label(input.transform,"");
-        DevConsole dev=console.AddComponent<DevConsole>();dev.inputField=field;
+        (field.textComponent=Label(input.transform,"")).font=TMP_Settings.defaultFontAsset;
+        console.AddComponent<DevConsole>().inputField=field;
         main.m_sandbox=sandbox;main.m_console=console;
 
         GameObject loading=Ui("LoadingScreen",canvas);
-        LoadingScreen screen=loading.AddComponent<LoadingScreen>();
-        screen.m_screen=Label(loading.transform,"LOADING...").gameObject;screen.m_screen.SetActive(false);
+        GameObject shown=loading.AddComponent<LoadingScreen>().m_screen=Label(loading.transform,"LOADING...").gameObject;shown.SetActive(false);
         GameObject intro=Ui("Intro",canvas);
         Label(intro.transform,"INTRO");intro.AddComponent<SkipIntro>();
     }
 
+    // The menus' font is dynamic over a desktop font, so it also covers the localized (Cyrillic) captions.
+    private static TMP_FontAsset s_menuFont;
     private static GameObject Ui(string name,Transform parent){GameObject go=new GameObject(name,typeof(RectTransform));go.transform.SetParent(parent,false);return go;}
     private static TextMeshProUGUI Label(Transform parent,string text)
     {
         TextMeshProUGUI label=Ui("Text",parent).AddComponent<TextMeshProUGUI>();
-        label.font=TMP_Settings.defaultFontAsset;label.text=text;
+        label.font=s_menuFont??=TMP_FontAsset.CreateFontAsset(Font.CreateDynamicFontFromOSFont("Arial",36));label.text=text;
         return label;
     }
     // A page's first child is its button list, laid out top to bottom.
@@ -74,7 +74,7 @@ public static class GameBoot
     private static Button Btn(Transform grid,string caption,UnityAction click)
     {
         GameObject go=Ui(caption,grid);
-        ((RectTransform)go.transform).sizeDelta=new Vector2(400f,80f);
+        ((RectTransform)go.transform).sizeDelta=new Vector2(400,80);
         Button button=go.AddComponent<Button>();go.AddComponent<ListMenuButton>();
         if(click!=null) button.onClick.AddListener(click);
         TextMeshProUGUI label=Label(go.transform,caption);

@@ -12,7 +12,7 @@ namespace Landfall.Network
     {
         public const string ROOM_CODE="RoomCode";
         public static NetworkConnectionHandler instance;
-        private enum SearchingType { None, QuickMatch, HostRoom }
+        private enum SearchingType { None, HostRoom }
         private SearchingType m_searchingType;
         private bool m_restarting;
         private void Awake()=>instance=this;
@@ -50,7 +50,7 @@ namespace Landfall.Network
         }
         // A disconnect this client asked for is expected; any other one, or a refused join, returns to the menu.
         public override void OnDisconnected(DisconnectCause cause){if(cause!=DisconnectCause.DisconnectByClientLogic) NetworkRestart();}
-        public override void OnJoinRoomFailed(short returnCode,string message){Debug.LogWarning("Join room failed ("+returnCode+"): "+message);NetworkRestart();}
+        public override void OnJoinRoomFailed(short returnCode,string message){Debug.LogWarning("Join failed: "+message);NetworkRestart();}
         public void NetworkRestart()
         {
             if(m_restarting) return;

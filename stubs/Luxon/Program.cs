@@ -7,15 +7,12 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using ExitGames.Client.Photon;
-/// <summary>
-/// Interface (LuxonServerProcess follows it): arguments "masterPort gamePort advertisedAddress parentPid";
-/// prints "LISTENING ..." once both UDP ports are bound; stops on a "quit" line or when the parent
-/// process is gone, telling its clients.
-/// </summary>
+// Interface (LuxonServerProcess follows it): arguments "masterPort gamePort advertisedAddress parentPid"; prints
+// "LISTENING ..." once both UDP ports are bound; stops on a "quit" line or when the parent is gone, telling its clients.
 static class Luxon
 {
  sealed class Peer{public Channel C;public EndPoint From;public bool Game;public Room Room;public int Actor;public Hashtable Props;}
- sealed class Room{public string Name;public Hashtable Props;public byte Max;public bool Open;public int Next=1;public SortedDictionary<int,Peer> Actors=new();public List<(int actor,byte code,Dictionary<byte,object> p)> Cache=new();}
+ sealed class Room{public string Name;public Hashtable Props;public byte Max;public bool Open;public int Next=1;public SortedDictionary<int,Peer> Actors=new();}
  static readonly Dictionary<EndPoint,Peer> Peers=new();static readonly Dictionary<string,Room> Rooms=new();
  static string GameAddress;static volatile bool Quit;
  static int Main(string[] args)
@@ -59,7 +56,7 @@ static class Luxon
  static Socket Bind(IPAddress a,int port){var s=new Socket(AddressFamily.InterNetwork,SocketType.Dgram,ProtocolType.Udp);s.Bind(new IPEndPoint(a,port));return s;}
  static void Drop(Peer p){Peers.Remove(p.From);Leave(p);}
  static void Send(Peer p,byte kind,byte code,Dictionary<byte,object> args,short rc=0,string error=null)=>p.C.Enqueue(Protocol.Pack(kind,code,rc,error,args));
- /// <summary>Capacity is read only as a byte under 255, open/visible only as bools under 253/254.</summary>
+ // Capacity is read only as a byte under 255, open/visible only as bools under 253/254.
  static void Apply(Room r){var t=r.Props;r.Max=t[(byte)255] is byte m?m:(byte)0;r.Open=t[(byte)253] is not false;t[(byte)255]=r.Max;t[(byte)253]=r.Open;t[(byte)254]=t[(byte)254] is not false;}
  static void Handle(Peer p,byte[] message)
  {
@@ -81,15 +78,13 @@ static class Luxon
    Console.WriteLine("room "+name+": actor "+p.Actor+" joined ("+named.Actors.Count+"/"+named.Max+")");
    Send(p,2,op,answer);
    foreach(Peer o in named.Actors.Values)Send(o,3,255,new(){{254,p.Actor},{249,p.Props}});
-   foreach(var c in named.Cache)Send(p,3,c.code,c.p);
    return;
   }
   else if(op==253)
   {
-   // RaiseEvent: to the target actors, else to the receiver group; no response.
-   var ev=new Dictionary<byte,object>{{245,q[245]},{254,p.Actor}};byte code=(byte)q[244],group=(byte)q[246];var to=q[252] as int[];
-   if((byte)q[247]==4)room.Cache.Add((p.Actor,code,ev));
-   foreach(Peer o in room.Actors.Values)if(to?.Contains(o.Actor)??group==1||(group==2?o.Actor==room.Actors.Keys.First():o!=p))Send(o,3,code,ev);
+   // RaiseEvent: to the receiver group (others, all, master client); no response.
+   var ev=new Dictionary<byte,object>{{245,q[245]},{254,p.Actor}};byte group=(byte)q[246];
+   foreach(Peer o in room.Actors.Values)if(group==1||(group==2?o.Actor==room.Actors.Keys.First():o!=p))Send(o,3,(byte)q[244],ev);
    return;
   }
   else if(op==252)
@@ -107,11 +102,11 @@ static class Luxon
   else if(op==254)Leave(p);
   Send(p,2,op,answer,rc,error);
  }
- /// <summary>The others learn who left; the leaver's cached events go; an empty room closes.</summary>
+ // The others learn who left; an empty room closes.
  static void Leave(Peer p)
  {
   Room room=p.Room;if(room==null)return;
-  room.Actors.Remove(p.Actor);p.Room=null;room.Cache.RemoveAll(c=>c.actor==p.Actor);
+  room.Actors.Remove(p.Actor);p.Room=null;
   Console.WriteLine("room "+room.Name+": actor "+p.Actor+" left");
   if(room.Actors.Count==0)Rooms.Remove(room.Name);
   foreach(Peer o in room.Actors.Values)Send(o,3,254,new(){{254,p.Actor}});

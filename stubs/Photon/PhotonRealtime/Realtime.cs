@@ -5,19 +5,17 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using ExitGames.Client.Photon;
 namespace Photon.Realtime;
-public enum ClientState{PeerCreated,Authenticating,Authenticated,JoinedLobby,DisconnectingFromMasterServer,ConnectingToGameServer,ConnectedToGameServer,Joining,Joined,Leaving,DisconnectingFromGameServer,ConnectingToMasterServer,Disconnecting,Disconnected,ConnectedToMasterServer}
-public enum DisconnectCause{None,ExceptionOnConnect,ServerAddressInvalid,Exception,ServerTimeout,ClientTimeout,DisconnectByServerLogic,DisconnectByClientLogic}
-public enum AuthModeOption{Auth,AuthOnce,AuthOnceWss}
+public enum ClientState{PeerCreated,Authenticating,DisconnectingFromMasterServer,ConnectingToGameServer,ConnectedToGameServer,Joining,Joined,Leaving,DisconnectingFromGameServer,ConnectingToMasterServer,Disconnecting,Disconnected,ConnectedToMasterServer}
+public enum DisconnectCause{None,ExceptionOnConnect,ServerAddressInvalid,Exception,ClientTimeout,DisconnectByServerLogic,DisconnectByClientLogic}
+public enum AuthModeOption{Auth}
 public enum ReceiverGroup:byte{Others,All,MasterClient}
-public enum EventCaching:byte{DoNotCache=0,AddToRoomCache=4}
-public static class ErrorCode{public const int Ok=0,GameIdAlreadyExists=32766,GameFull=32765,GameClosed=32764,GameDoesNotExist=32758;}
 public class AuthenticationValues{public AuthenticationValues(){}public AuthenticationValues(string userId){UserId=userId;}public string UserId{get;set;}}
 public class AppSettings{public string AppIdRealtime,AppVersion,Server;public int Port;public bool UseNameServer=true,EnableProtocolFallback=true,EnableLobbyStatistics;public ConnectionProtocol Protocol;public AuthModeOption AuthMode;}
 public struct PhotonPortDefinition{public ushort NameServerPort,MasterServerPort,GameServerPort;}
 public class TypedLobby{public static readonly TypedLobby Default=new();}
 public class WebFlags{}
 public class EnterRoomParams{public string RoomName;public RoomOptions RoomOptions;}
-public class RaiseEventOptions{public ReceiverGroup Receivers;public int[] TargetActors;public EventCaching CachingOption;}
+public class RaiseEventOptions{public ReceiverGroup Receivers;}
 public class RoomOptions{public bool IsVisible=true,IsOpen=true;public byte MaxPlayers;public Hashtable CustomRoomProperties;}
 public class Player
 {
@@ -25,33 +23,32 @@ public class Player
  internal Player(LoadBalancingClient c,int actor,bool local){_c=c;ActorNumber=actor;IsLocal=local;}
  public int ActorNumber{get;internal set;}
  public bool IsLocal{get;}
- public string NickName{get;set;}
  public Hashtable CustomProperties{get;}=new();
  public bool IsMasterClient=>_c.CurrentRoom?.MasterClientId==ActorNumber;
  public bool SetCustomProperties(Hashtable propertiesToSet,Hashtable expectedValues=null,WebFlags webFlags=null)=>_c.SetProperties(ActorNumber,propertiesToSet,this);
- // Byte key 255 is the nickname; other keys are custom properties, a null value removes one.
- internal void Apply(Hashtable h){foreach(var e in h??new()){if(e.Key is byte b){if(b==255)NickName=e.Value as string;}else if(e.Value==null)CustomProperties.Remove(e.Key);else CustomProperties[e.Key]=e.Value;}}
+ // String keys are custom properties (null removes one); byte keys are Photon's.
+ internal static void Merge(Hashtable into,Hashtable h){foreach(var e in h??new())if(e.Key is not byte)if(e.Value==null)into.Remove(e.Key);else into[e.Key]=e.Value;}
 }
 public class Room
 {
- readonly LoadBalancingClient _c;bool _open=true;
+ readonly LoadBalancingClient _c;
  internal Room(LoadBalancingClient c,string name){_c=c;Name=name;}
  public string Name{get;}
  public Dictionary<int,Player> Players{get;}=new();
  public int PlayerCount=>Players.Count;
- /// <summary>As the server reports it (GamePropertyKey 255); 0 means no limit.</summary>
+ // As the server reports it (GamePropertyKey 255); 0 means no limit.
  public byte MaxPlayers{get;private set;}
- public bool IsOpen{get=>_open;set=>_c.SetProperties(0,new(){{(byte)253,value}},null);}
+ public bool IsOpen{get;private set;}=true;
  public Hashtable CustomProperties{get;}=new();
  public int MasterClientId=>Players.Count==0?0:Players.Keys.Min();
  public Player GetPlayer(int id)=>Players.GetValueOrDefault(id);
  public bool SetCustomProperties(Hashtable propertiesToSet,Hashtable expectedProperties=null,WebFlags webFlags=null)=>_c.SetProperties(0,propertiesToSet,null);
- internal void Apply(Hashtable h){foreach(var e in h??new()){if(e.Key is not byte b){if(e.Value==null)CustomProperties.Remove(e.Key);else CustomProperties[e.Key]=e.Value;}else if(b==255&&e.Value is byte m)MaxPlayers=m;else if(b==253&&e.Value is bool o)_open=o;}}
+ internal void Apply(Hashtable h){Player.Merge(CustomProperties,h);if(h?[(byte)255] is byte m)MaxPlayers=m;if(h?[(byte)253] is bool o)IsOpen=o;}
 }
 public class LoadBalancingPeer:PhotonPeer
 {
  public LoadBalancingPeer(IPhotonPeerListener listener,ConnectionProtocol protocolType):base(listener,protocolType){}
- /// <summary>Writes capacity only as an int (GamePropertyKey 243) and open/visible only as bits 1/2 of an int under 191: not what the hosted server reads.</summary>
+ // Capacity only as an int (GamePropertyKey 243), open/visible only as bits 1/2 of an int under 191: not what the hosted server reads.
  [MethodImpl(MethodImplOptions.NoInlining)]
  public void RoomOptionsToOpParameters(Dictionary<byte,object> op,RoomOptions roomOptions,bool usePropertiesKey=false)
  {
@@ -60,10 +57,8 @@ public class LoadBalancingPeer:PhotonPeer
   op[191]=(roomOptions.IsOpen?1:0)|(roomOptions.IsVisible?2:0);
  }
 }
-/// <summary>
-/// The master answers create/join with the game server's address; the client reconnects there
-/// (ServerPortOverrides replace ports) and enters the room. Callbacks go by name to the targets.
-/// </summary>
+// The master answers create/join with the game server's address; the client reconnects there (ServerPortOverrides
+// replace ports) and enters the room. Callbacks go by name to the targets.
 public class LoadBalancingClient:IPhotonPeerListener
 {
  readonly List<object> _targets=new();bool _onGame,_create;string _game,_room;RoomOptions _options;
@@ -116,28 +111,28 @@ public class LoadBalancingClient:IPhotonPeerListener
  {
   var op=new Dictionary<byte,object>();if(_room!=null)op[255]=_room;
   if(_create)LoadBalancingPeer.RoomOptionsToOpParameters(op,_options,_onGame);
-  var props=new Hashtable();foreach(var e in LocalPlayer.CustomProperties)props[e.Key]=e.Value;props[(byte)255]=LocalPlayer.NickName;op[249]=props;
+  var props=new Hashtable();foreach(var e in LocalPlayer.CustomProperties)props[e.Key]=e.Value;op[249]=props;
   return LoadBalancingPeer.SendOperation(_create?(byte)227:(byte)226,op,SendOptions.SendReliable);
  }
- /// <summary>Leaving drops the game server connection; the client then returns to the master.</summary>
- public bool OpLeaveRoom(bool becomeInactive){if(!InRoom)return false;State=ClientState.DisconnectingFromGameServer;LoadBalancingPeer.Disconnect();return true;}
- /// <summary>In a room the change is applied when the server broadcasts it; outside one the local player keeps it for the next join.</summary>
+ // Leaving drops the game server connection; the client then returns to the master.
+ public bool OpLeaveRoom(bool becomeInactive){if(!InRoom)return false;State=ClientState.Leaving;LoadBalancingPeer.Disconnect();return true;}
+ // In a room the change applies when the server broadcasts it; outside one the local player keeps it for the next join.
  internal bool SetProperties(int actor,Hashtable props,Player local)
  {
   if(props==null)return false;
-  if(!InRoom){local?.Apply(props);return local!=null;}
+  if(!InRoom){if(local!=null)Player.Merge(local.CustomProperties,props);return local!=null;}
   return LoadBalancingPeer.SendOperation(252,new(){{254,actor},{251,props}},SendOptions.SendReliable);
  }
  public bool OpRaiseEvent(byte eventCode,object customEventContent,RaiseEventOptions raiseEventOptions,SendOptions sendOptions)
  {
   var o=raiseEventOptions??new();
-  return InRoom&&LoadBalancingPeer.SendOperation(253,new(){{244,eventCode},{245,customEventContent},{246,(byte)o.Receivers},{247,(byte)o.CachingOption},{252,o.TargetActors}},sendOptions);
+  return InRoom&&LoadBalancingPeer.SendOperation(253,new(){{244,eventCode},{245,customEventContent},{246,(byte)o.Receivers}},sendOptions);
  }
  public void OnStatusChanged(StatusCode statusCode)
  {
   if(statusCode==StatusCode.Connect){State=ClientState.Authenticating;LoadBalancingPeer.SendOperation(230,new(){{224,AppId},{220,AppVersion},{225,AuthValues?.UserId}},SendOptions.SendReliable);return;}
   bool toGame=State==ClientState.DisconnectingFromMasterServer;
-  if(statusCode==StatusCode.Disconnect&&(toGame||State==ClientState.DisconnectingFromGameServer))
+  if(statusCode==StatusCode.Disconnect&&(toGame||State is ClientState.Leaving or ClientState.DisconnectingFromGameServer))
   {
    if(CurrentRoom!=null){CurrentRoom=null;LocalPlayer.ActorNumber=-1;Call("OnLeftRoom");}
    if(!Go(toGame))Lost(DisconnectCause.ServerAddressInvalid);
@@ -159,18 +154,18 @@ public class LoadBalancingClient:IPhotonPeerListener
   else if(op is 227 or 226)
   {
    var room=new Room(this,_room);room.Apply(r[248] as Hashtable);LocalPlayer.ActorNumber=(int)r[254];LocalPlayer.CustomProperties.Clear();
-   foreach(var e in (Hashtable)r[249]){var p=(int)e.Key==LocalPlayer.ActorNumber?LocalPlayer:new Player(this,(int)e.Key,false);p.Apply(e.Value as Hashtable);room.Players[p.ActorNumber]=p;}
+   foreach(var e in (Hashtable)r[249]){var p=(int)e.Key==LocalPlayer.ActorNumber?LocalPlayer:new Player(this,(int)e.Key,false);Player.Merge(p.CustomProperties,e.Value as Hashtable);room.Players[p.ActorNumber]=p;}
    CurrentRoom=room;State=ClientState.Joined;
    if(_create)Call("OnCreatedRoom");
    Call("OnJoinedRoom");
   }
   OpResponseReceived?.Invoke(r);
  }
- /// <summary>Join 255, Leave 254 and PropertiesChanged 253 update the room first; every event is then passed on.</summary>
+ // Join 255, Leave 254 and PropertiesChanged 253 update the room first; every event is then passed on.
  public void OnEvent(EventData e)
  {
   Room room=CurrentRoom;int actor=e.Sender;
-  if(room!=null&&e.Code==255&&!room.Players.ContainsKey(actor)){var p=room.Players[actor]=new(this,actor,false);p.Apply(e[249] as Hashtable);Call("OnPlayerEnteredRoom",p);}
+  if(room!=null&&e.Code==255&&!room.Players.ContainsKey(actor)){var p=room.Players[actor]=new(this,actor,false);Player.Merge(p.CustomProperties,e[249] as Hashtable);Call("OnPlayerEnteredRoom",p);}
   if(room!=null&&e.Code==254&&room.Players.Remove(actor,out Player left))
   {
    Call("OnPlayerLeftRoom",left);
@@ -180,7 +175,7 @@ public class LoadBalancingClient:IPhotonPeerListener
   if(room!=null&&e.Code==253)
   {
    var h=e[251] as Hashtable;int a=e[253] is int x?x:0;Player t=room.GetPlayer(a);
-   if(a==0){room.Apply(h);Call("OnRoomPropertiesUpdate",h);}else if(t!=null){t.Apply(h);Call("OnPlayerPropertiesUpdate",t,h);}
+   if(a==0){room.Apply(h);Call("OnRoomPropertiesUpdate",h);}else if(t!=null){Player.Merge(t.CustomProperties,h);Call("OnPlayerPropertiesUpdate",t,h);}
   }
   EventReceived?.Invoke(e);
  }

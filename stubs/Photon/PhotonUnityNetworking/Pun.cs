@@ -15,21 +15,18 @@ public static class PhotonNetwork
 {
  public const int MAX_VIEW_IDS=1000;
  public static readonly LoadBalancingClient NetworkingClient=new();
- /// <summary>Set by the game: networked objects are made and destroyed through it.</summary>
+ // Set by the game: networked objects are made and destroyed through it.
  public static IPunPrefabPool PrefabPool{get;set;}
  public static string GameVersion{get;set;}
  static readonly Dictionary<int,PhotonView> Views=new();static int _lastId;
  static PhotonNetwork()
  {
-  // PUN's custom types: Unity's vectors travel as floats.
-  PhotonPeer.RegisterType(typeof(Vector2),(byte)'W',o=>{var v=(Vector2)o;return Floats(v.x,v.y);},b=>new Vector2(F(b,0),F(b,1)));
-  PhotonPeer.RegisterType(typeof(Vector3),(byte)'V',o=>{var v=(Vector3)o;return Floats(v.x,v.y,v.z);},b=>new Vector3(F(b,0),F(b,1),F(b,2)));
-  PhotonPeer.RegisterType(typeof(Quaternion),(byte)'Q',o=>{var q=(Quaternion)o;return Floats(q.x,q.y,q.z,q.w);},b=>new Quaternion(F(b,0),F(b,1),F(b,2),F(b,3)));
+   Floats<Vector2>('W');Floats<Vector3>('V');Floats<Quaternion>('Q');
   NetworkingClient.EventReceived+=OnEvent;
   var handler=new GameObject("PhotonMono");UnityEngine.Object.DontDestroyOnLoad(handler);handler.AddComponent<PhotonHandler>();
  }
- static byte[] Floats(params float[] f)=>f.SelectMany(BitConverter.GetBytes).ToArray();
- static float F(byte[] b,int i)=>BitConverter.ToSingle(b,i*4);
+ // Unity's vectors travel as their float fields.
+ static void Floats<T>(char code){var f=typeof(T).GetFields(BindingFlags.Public|BindingFlags.Instance);PhotonPeer.RegisterType(typeof(T),(byte)code,o=>f.SelectMany(x=>BitConverter.GetBytes((float)x.GetValue(o))).ToArray(),b=>{object o=default(T);for(int i=0;i<f.Length;i++)f[i].SetValue(o,BitConverter.ToSingle(b,i*4));return o;});}
  public static ClientState NetworkClientState=>NetworkingClient.State;
  public static bool IsConnected=>NetworkingClient.IsConnected;
  public static bool IsConnectedAndReady=>NetworkingClient.IsConnectedAndReady;
@@ -42,7 +39,7 @@ public static class PhotonNetwork
  public static PhotonPortDefinition ServerPortOverrides{get=>NetworkingClient.ServerPortOverrides;set=>NetworkingClient.ServerPortOverrides=value;}
  public static AuthenticationValues AuthValues{get=>NetworkingClient.AuthValues;set=>NetworkingClient.AuthValues=value;}
  public static int GetPing()=>NetworkingClient.LoadBalancingPeer.RoundTripTime;
- /// <summary>The stock cloud settings: no Photon cloud is reachable here, so they name no server and fail.</summary>
+ // The stock cloud settings: no Photon cloud is reachable here, so they name no server and fail.
  public static bool ConnectUsingSettings()=>ConnectUsingSettings(new AppSettings{AppIdRealtime=NetworkingClient.AppId});
  public static bool ConnectUsingSettings(AppSettings appSettings,bool startInOfflineMode=false)
  {
@@ -60,25 +57,18 @@ public static class PhotonNetwork
  public static bool RaiseEvent(byte eventCode,object eventContent,RaiseEventOptions raiseEventOptions,SendOptions sendOptions)=>NetworkingClient.OpRaiseEvent(eventCode,eventContent,raiseEventOptions,sendOptions);
  internal static void Register(PhotonView view,int old){if(Views.GetValueOrDefault(old) is PhotonView v&&ReferenceEquals(v,view))Views.Remove(old);if(view.ViewID!=0)Views[view.ViewID]=view;}
  public static PhotonView GetPhotonView(int viewID)=>Views.TryGetValue(viewID,out PhotonView v)&&v!=null?v:null;
- public static int AllocateViewID(int ownerId)
- {
-  for(int n=1;n<MAX_VIEW_IDS;n++){_lastId=_lastId%(MAX_VIEW_IDS-1)+1;int id=ownerId*MAX_VIEW_IDS+_lastId;if(GetPhotonView(id)==null)return id;}
-  throw new InvalidOperationException("No free PhotonView id for actor "+ownerId);
- }
- /// <summary>
- /// An RPC is event 200 {0 view, 3 method, 4 arguments}; All runs here at once, the ViaServer
- /// targets come back through the server, buffered ones stay in the room cache. Outside a room
- /// this client is alone: the RPC runs here unless it targets only the others.
- /// </summary>
+ public static int AllocateViewID(int ownerId){int id;do{_lastId=_lastId%(MAX_VIEW_IDS-1)+1;id=ownerId*MAX_VIEW_IDS+_lastId;}while(GetPhotonView(id)!=null);return id;}
+ // An RPC is event 200 {0 view, 3 method, 4 arguments}; All runs here at once, ViaServer comes back through the
+ // server. Outside a room this client is alone: the RPC runs here unless it targets only the others.
  internal static void RPC(PhotonView view,string method,RpcTarget target,object[] args)
  {
   var h=new Hashtable{{(byte)0,view.ViewID},{(byte)3,method},{(byte)4,args??new object[0]}};
   bool others=target is RpcTarget.Others or RpcTarget.OthersBuffered,all=target is RpcTarget.All or RpcTarget.AllBuffered,master=target==RpcTarget.MasterClient;
   if(!InRoom){if(!others)Execute(h,LocalPlayer);return;}
   if(all||master&&IsMasterClient){Execute(h,LocalPlayer);if(master)return;}
-  RaiseEvent(200,h,new(){Receivers=target>=RpcTarget.AllViaServer?ReceiverGroup.All:master?ReceiverGroup.MasterClient:ReceiverGroup.Others,CachingOption=target is RpcTarget.AllBuffered or RpcTarget.OthersBuffered or RpcTarget.AllBufferedViaServer?EventCaching.AddToRoomCache:0},SendOptions.SendReliable);
+  RaiseEvent(200,h,new(){Receivers=target>=RpcTarget.AllViaServer?ReceiverGroup.All:master?ReceiverGroup.MasterClient:ReceiverGroup.Others},SendOptions.SendReliable);
  }
- /// <summary>Runs each [PunRPC] method of that name and arity on the view's object.</summary>
+ // Runs each [PunRPC] method of that name and arity on the view's object.
  static void Execute(Hashtable h,Player sender)
  {
   PhotonView view=GetPhotonView((int)h[(byte)0]);string name=(string)h[(byte)3];var args=(object[])h[(byte)4];
@@ -86,11 +76,11 @@ public static class PhotonNetwork
   if(!(found?.Length>0)){Debug.LogError("No RPC "+name+"("+args.Length+" arguments) on PhotonView "+h[(byte)0]);return;}
   foreach(var (c,m) in found)try{m.Invoke(c,args);}catch(TargetInvocationException e){Debug.LogException(e.InnerException);}
  }
- /// <summary>Instantiation is cached event 202 {0 prefab, 1 position, 2 rotation, 4 view ids, 5 data}.</summary>
+ // Instantiation is event 202 {0 prefab, 1 position, 2 rotation, 4 view ids, 5 data}.
  public static GameObject Instantiate(string prefabName,Vector3 position,Quaternion rotation,byte group=0,object[] data=null)
  {
   int[] ids=null;GameObject go=Spawn(prefabName,position,rotation,data,InRoom?LocalPlayer.ActorNumber:0,ref ids);
-  RaiseEvent(202,new Hashtable{{(byte)0,prefabName},{(byte)1,position},{(byte)2,rotation},{(byte)4,ids},{(byte)5,data}},new(){CachingOption=EventCaching.AddToRoomCache},SendOptions.SendReliable);
+  RaiseEvent(202,new Hashtable{{(byte)0,prefabName},{(byte)1,position},{(byte)2,rotation},{(byte)4,ids},{(byte)5,data}},null,SendOptions.SendReliable);
   return go;
  }
  static GameObject Spawn(string prefab,Vector3 position,Quaternion rotation,object[] data,int actor,ref int[] ids)
@@ -103,7 +93,7 @@ public static class PhotonNetwork
   go.SetActive(true);return go;
  }
  public static void Destroy(GameObject targetGo){PhotonView v=targetGo.GetComponent<PhotonView>();if(v!=null)RaiseEvent(204,v.ViewID,null,SendOptions.SendReliable);PrefabPool.Destroy(targetGo);}
- /// <summary>PUN's events; a player who leaves takes the objects they instantiated along.</summary>
+ // A player who leaves takes the objects they instantiated along.
  static void OnEvent(EventData e)
  {
   var h=e.CustomData as Hashtable;PhotonView v=e.CustomData is int id?GetPhotonView(id):null;
@@ -113,7 +103,7 @@ public static class PhotonNetwork
   if(e.Code==254)foreach(PhotonView left in Views.Values.ToArray())if(left!=null&&left.Root&&left.OwnerActorNr==e.Sender)PrefabPool.Destroy(left.gameObject);
  }
 }
-/// <summary>Pumps the client every frame: dispatch what arrived, then send (handshake, keep-alive, resends).</summary>
+// Pumps the client every frame: dispatch what arrived, then send (handshake, keep-alive, resends).
 sealed class PhotonHandler:MonoBehaviour
 {
  void Update()
@@ -126,20 +116,18 @@ sealed class PhotonHandler:MonoBehaviour
 public class PhotonView:MonoBehaviour
 {
  int _id;internal bool Root;
- /// <summary>actor*1000+n; ids below 1000 are scene views, controlled by the master client.</summary>
+ // actor*1000+n; ids below 1000 are scene views, controlled by the master client.
  public int ViewID{get=>_id;set{int old=_id;_id=value;PhotonNetwork.Register(this,old);}}
  public object[] InstantiationData{get;set;}
  public int OwnerActorNr=>_id/PhotonNetwork.MAX_VIEW_IDS;
- public int ControllerActorNr=>OwnerActorNr==0?PhotonNetwork.CurrentRoom?.MasterClientId??0:OwnerActorNr;
  public Player Owner=>PhotonNetwork.CurrentRoom?.GetPlayer(OwnerActorNr);
- public Player Controller=>PhotonNetwork.CurrentRoom?.GetPlayer(ControllerActorNr);
- /// <summary>Outside a room every view is this client's.</summary>
- public bool IsMine=>!PhotonNetwork.InRoom||ControllerActorNr==PhotonNetwork.LocalPlayer.ActorNumber;
+ // Outside a room every view is this client's.
+ public bool IsMine=>!PhotonNetwork.InRoom||(OwnerActorNr==0?PhotonNetwork.IsMasterClient:OwnerActorNr==PhotonNetwork.LocalPlayer.ActorNumber);
  public void RPC(string methodName,RpcTarget target,params object[] parameters)=>PhotonNetwork.RPC(this,methodName,target,parameters);
  void OnDestroy(){int old=_id;_id=0;PhotonNetwork.Register(this,old);}
 }
 public class MonoBehaviourPun:MonoBehaviour{PhotonView _v;public PhotonView photonView=>_v!=null?_v:_v=GetComponent<PhotonView>();}
-/// <summary>A callback target while enabled.</summary>
+// A callback target while enabled.
 public class MonoBehaviourPunCallbacks:MonoBehaviourPun
 {
  public virtual void OnEnable()=>PhotonNetwork.AddCallbackTarget(this);
