@@ -31,6 +31,8 @@ internal sealed class GameProcess : IDisposable
         start.ArgumentList.Add(Path.Combine(folder, "Rounds.dll"));
         start.ArgumentList.Add("--rounds-p2p-trace=" + TracePath);
         foreach (string arg in args) start.ArgumentList.Add(arg);
+        // A test's own Steam settings never leak into a game that was started without them.
+        foreach (string key in new[] { "STEAM_STANDIN_DIR", "STEAM_STANDIN_USER", "STEAM_STANDIN_LAUNCH" }) start.Environment.Remove(key);
         if (environment != null) foreach (var pair in environment) start.Environment[pair.Key] = pair.Value;
         _process = Process.Start(start);
         _process.OutputDataReceived += (_, e) => { lock (_stdout) _stdout.AppendLine(e.Data); };

@@ -15,6 +15,8 @@ public sealed class MatchTests
         do game = GameProcess.FreeUdpPort(); while (game == master);
         string[] With(params string[] role) { var args = new List<string>(flags) { "--rounds-p2p-master-port=" + master, "--rounds-p2p-game-port=" + game }; args.AddRange(role); return args.ToArray(); }
         var host = new GameProcess(GameProcess.NewFolder(), hostEnv, With("--rounds-p2p-role=Host"));
+        // The friend joins once the host's room is up, as a user would.
+        Assert.True(host.WaitForTrace("room_joined"), host.Trace);
         var client = new GameProcess(GameProcess.NewFolder(), clientEnv, With("--rounds-p2p-role=Client", "--rounds-p2p-host=127.0.0.1"));
         return (host, client);
     }
@@ -28,8 +30,8 @@ public sealed class MatchTests
         var (host, client) = StartPair(User("76561190000000001"), User("76561190000000002"), "--rounds-p2p-smoke");
         using (host) using (client)
         {
-            Assert.Equal(0, host.WaitForExit(150));
-            Assert.Equal(0, client.WaitForExit(30));
+            Assert.True(host.WaitForExit(150) == 0, host.Trace);
+            Assert.True(client.WaitForExit(30) == 0, client.Trace);
             foreach (GameProcess peer in new[] { host, client })
             {
                 foreach (string line in new[] { "smoke_capacity_verified", "smoke_player_created", "smoke_card_picked", "smoke_match_complete" })
@@ -41,6 +43,7 @@ public sealed class MatchTests
             Assert.True(Directory.Exists(Path.Combine(steam, "stats")), "Steam was not running");
             Assert.Empty(Directory.GetFiles(Path.Combine(steam, "stats")));
         }
+        Directory.Delete(steam, true);
     }
 
     [Fact]
@@ -49,8 +52,8 @@ public sealed class MatchTests
         var (host, client) = StartPair(null, null, "--rounds-p2p-smoke", "--rounds-p2p-hud-smoke");
         using (host) using (client)
         {
-            Assert.Equal(0, host.WaitForExit(180));
-            Assert.Equal(0, client.WaitForExit(30));
+            Assert.True(host.WaitForExit(180) == 0, host.Trace);
+            Assert.True(client.WaitForExit(30) == 0, client.Trace);
             foreach (GameProcess peer in new[] { host, client })
             {
                 foreach (string line in new[] { "smoke_initial_hud_verified", "smoke_match_complete", "smoke_rematch_prompt_closed", "lobby_rematch_score", "rematch_map_ready", "rematch_battle_ready", "smoke_rematch_hud_verified" })

@@ -98,8 +98,7 @@ public class CardChoice : MonoBehaviour
   int _pickNumber,_picked,_sent;
   readonly System.Random _random=new();
   void Awake()=>instance=this;
-  // Both peers run the same picks in the same order, so a pick is known by its number and one that
-  // arrives before its turn here is kept.
+  // Both peers run the same picks in order: a pick is known by its number, and one that arrives early is kept.
   internal IEnumerator DoPick(int pickerID)
   {
     int number=++_pickNumber;IsPicking=true;pickrID=pickerID;isPlaying=true;
@@ -152,7 +151,7 @@ public class MapManager : MonoBehaviour
   public int currentLevelID=-1;
   readonly System.Random _random=new();
   void Awake()=>instance=this;
-  // The master picks a level other than the current one and has every peer load it.
+  // The master picks another level; every peer loads it.
   public void LoadNextLevel(bool callInImmediately=false,bool forceLoad=false)
   {
     if(PhotonNetwork.IsMasterClient) GetComponent<PhotonView>().RPC(nameof(RPCA_LoadLevel),RpcTarget.All,levels[(currentLevelID+1+_random.Next(levels.Length-1))%levels.Length]);

@@ -1,4 +1,4 @@
-// Stands in for the game's match scene: its singletons, the networked player and its health, skins and platform achievements.
+// Stands in for the game's match scene: its singletons, the networked player, skins and platform achievements.
 using System;
 using System.Collections.Generic;
 using Photon.Pun;
@@ -17,7 +17,7 @@ namespace FriendlyFoe.Platform
     public static void UnlockAchievement(string achievement)=>Store(SteamUserStats.SetAchievement(achievement));
     public static void ProgressAchievement(string achievement,int amount)=>Store(SteamUserStats.SetStat(achievement,_streak+=amount));
     public static void ClearAchievementsProgress()=>Store(SteamUserStats.SetStat("WIN_STREAK",_streak=0));
-    // Steam refuses writes while it is not running; only accepted writes are stored.
+    // Only the writes Steam accepted (it refuses them while not running) are stored.
     static void Store(bool written){if(written) SteamUserStats.StoreStats();}
   }
 }
@@ -61,7 +61,7 @@ public static class MatchScene
     Image platform=Rect(counter.gameObject,"P"+(team+1)+"Platform",-20,y-12,110,4).gameObject.AddComponent<Image>();
     platform.color=PlayerSkinBank.GetPlayerSkinColors(team).winText;return (row,platform);
   }
-  // An answer: its label, which animates in and out, and its particle part, whose first child holds the particles.
+  // An answer: its label, animated in and out, and its particle part (particles under its first child).
   static (CurveAnimation,GeneralParticleSystem) Answer(GameObject popup,string text)
   {
     TextMeshProUGUI label=Label(popup,text,0);label.text=text;label.gameObject.SetActive(false);
@@ -71,7 +71,7 @@ public static class MatchScene
   }
 }
 
-// PUN instantiates the player from this pool on every peer; it comes back inactive so that PUN sets its view first.
+// PUN makes the player from this pool on every peer, inactive so that PUN sets its view first.
 sealed class PlayerPool : IPunPrefabPool
 {
   public GameObject Instantiate(string prefabId,Vector3 position,Quaternion rotation)
@@ -103,9 +103,9 @@ public class PlayerAssigner : MonoBehaviour
   void Awake()=>instance=this;
   void Update()
   {
-    if(GM_ArmsRace.instance==null || !GM_ArmsRace.instance.isActiveAndEnabled) return;
+    if(GM_ArmsRace.instance?.isActiveAndEnabled!=true) return;
     if(Input.GetKeyDown(KeyCode.Space)) CreatePlayer(null,true);
-    // F: the local player hits the first living opponent for half its health.
+    // F: the local player hits a living opponent.
     Player me=PlayerManager.instance.players.Find(p=>p.data.view.IsMine),foe=PlayerManager.instance.players.Find(p=>p!=me && !p.data.dead);
     if(Input.GetKeyDown(KeyCode.F) && me!=null && foe!=null && GameManager.instance.battleOngoing) foe.data.healthHandler.CallTakeDamage(new Vector2(0,50),default,null,me);
   }
@@ -151,7 +151,7 @@ public class CharacterData : MonoBehaviour
 public class HealthHandler : MonoBehaviour
 {
   public enum DamageSource { Normal, OutOfBounds }
-  // Damage goes to every peer through the victim's view, so all of them see the same death.
+  // Damage reaches every peer through the victim's view: all see the same death.
   public void CallTakeDamage(Vector2 damage,Vector2 position,GameObject damagingWeapon=null,Player damagingPlayer=null,bool lethal=true,DamageSource damageSource=DamageSource.Normal)
     =>GetComponent<PhotonView>().RPC(nameof(RPCA_SendTakeDamage),RpcTarget.All,damage.magnitude,lethal);
   [PunRPC]
@@ -167,5 +167,5 @@ public class PlayerSkin { public Color winText; }
 public static class PlayerSkinBank
 {
   static readonly PlayerSkin[] Skins={new(){winText=new Color(1f,0.55f,0.1f)},new(){winText=new Color(0.2f,0.55f,1f)}};
-  public static PlayerSkin GetPlayerSkinColors(int team)=>Skins[Math.Abs(team)%2];
+  public static PlayerSkin GetPlayerSkinColors(int team)=>Skins[team&1];
 }

@@ -11,7 +11,7 @@ public class UIHandler : MonoBehaviour
   public PopUpHandler popUpHandler;
   internal TextMeshProUGUI score;
   void Awake()=>instance=this;
-  // The counter and the score show while a match runs.
+  // Both show while a match runs.
   void Update()
   {
     bool playing=GameManager.instance!=null && GameManager.instance.isPlaying;GM_ArmsRace game=GM_ArmsRace.instance;
@@ -63,7 +63,7 @@ public class GeneralParticleSystem : MonoBehaviour
 {
   public bool loop;
   float _until;
-  // A burst shows the particles (the children of the first child) for a second; a looping part keeps them until Stop.
+  // A burst shows the particles (children of the first child) for a second; a loop keeps them until Stop.
   public void Play(){_until=Time.realtimeSinceStartup+1f;Show(true);}
   public void Stop(){loop=false;_until=0;Show(false);}
   void Update(){if(!loop && _until>0 && Time.realtimeSinceStartup>_until) Stop();}
