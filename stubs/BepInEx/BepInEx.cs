@@ -30,7 +30,7 @@ namespace BepInEx.Logging
  {
   readonly string n;public ManualLogSource(string sourceName){n=sourceName;}
   void W(string l,object d)=>Console.WriteLine($"[{l,-7}:{n}] {d}");
-  public void LogInfo(object data)=>W("Info",data); public void LogWarning(object data)=>W("Warning",data); public void LogError(object data)=>W("Error",data);
+  public void LogInfo(object data)=>W("Info",data); public void LogError(object data)=>W("Error",data);
  }
 }
 namespace BepInEx.Configuration

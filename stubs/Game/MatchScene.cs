@@ -150,7 +150,7 @@ public class CharacterData : MonoBehaviour
 
 public class HealthHandler : MonoBehaviour
 {
-  public enum DamageSource { Normal, OutOfBounds }
+  public enum DamageSource { Normal }
   // Damage reaches every peer through the victim's view: all see the same death.
   public void CallTakeDamage(Vector2 damage,Vector2 position,GameObject damagingWeapon=null,Player damagingPlayer=null,bool lethal=true,DamageSource damageSource=DamageSource.Normal)
     =>GetComponent<PhotonView>().RPC(nameof(RPCA_SendTakeDamage),RpcTarget.All,damage.magnitude,lethal);

@@ -41,7 +41,6 @@ public class ListMenuPage : MonoBehaviour
     public void Open(){ListMenu.instance.Push(this);Show();ListMenu.instance.UpdateBar(this);}
     public void Show()=>gameObject.SetActive(true);
     public void Hide()=>gameObject.SetActive(false);
-    public void Close(){if(gameObject.activeSelf) ListMenu.instance.CloseTopPage();}
 }
 
 public class ListMenuButton : MonoBehaviour {}

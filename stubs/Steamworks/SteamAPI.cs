@@ -138,9 +138,9 @@ public static class SteamUserStats
 }
 
 public enum EResult{k_EResultOK=1,k_EResultInvalidParam=8,k_EResultInvalidState=11,k_EResultLimitExceeded=25,k_EResultIgnored=43}
-public enum ELobbyType{k_ELobbyTypePrivate,k_ELobbyTypeFriendsOnly,k_ELobbyTypePublic}
+public enum ELobbyType{k_ELobbyTypeFriendsOnly=1}
 public enum EFriendFlags{k_EFriendFlagImmediate=4}
-public enum ESteamNetworkingConnectionState{k_ESteamNetworkingConnectionState_None,k_ESteamNetworkingConnectionState_Connecting,k_ESteamNetworkingConnectionState_FindingRoute,k_ESteamNetworkingConnectionState_Connected,k_ESteamNetworkingConnectionState_ClosedByPeer,k_ESteamNetworkingConnectionState_ProblemDetectedLocally}
+public enum ESteamNetworkingConnectionState{k_ESteamNetworkingConnectionState_Connecting=1,k_ESteamNetworkingConnectionState_Connected=3,k_ESteamNetworkingConnectionState_ClosedByPeer,k_ESteamNetworkingConnectionState_ProblemDetectedLocally}
 public static class Constants{public const int k_nSteamNetworkingSend_ReliableNoNagle=9;}
 public record struct CSteamID(ulong m_SteamID){public ulong m_SteamID=m_SteamID;public override string ToString()=>""+m_SteamID;}
 public struct SteamAPICall_t{public ulong m_SteamAPICall;}

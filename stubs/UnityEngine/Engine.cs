@@ -40,7 +40,7 @@ public static class EngineHost
   {
    // LoadScene(0): all but DontDestroyOnLoad goes, then the host builds the first scene again.
    LoadPending=false;foreach(var g in Roots(null))if(g.si!=SceneManager.Ddol){g.si.loaded=false;Object.DestroyImmediate(g);}
-   SceneManager.Active=new(){name="Main"};loader?.Invoke();
+   SceneManager.Active=new();loader?.Invoke();
   }
   Object.All.RemoveAll(o=>o.dead);Time.frameCount++;
  }
@@ -82,7 +82,7 @@ public static class Time
 }
 public static class Application
 {
- public static bool runInBackground{get;set;} public static string unityVersion=>"2019.4.0f1"; public static string dataPath{get;internal set;} public static bool isPlaying=>true;
+ public static bool runInBackground{get;set;} public static string unityVersion=>"2019.4.0f1"; public static string dataPath{get;internal set;}
  // The process ends with exitCode at the end of this frame, after OnApplicationQuit and OnDestroy.
  public static void Quit(int exitCode=0)=>EngineHost.QuitCode??=exitCode;
 }
@@ -92,6 +92,6 @@ public static class Debug
  public static void Log(object message)=>W("Info",message); public static void LogWarning(object message)=>W("Warning",message);
  public static void LogError(object message)=>W("Error",message); public static void LogException(Exception exception)=>W("Error",exception);
 }
-public static class Input{internal static HashSet<KeyCode> Down=new(); public static bool GetKeyDown(KeyCode key)=>Down.Contains(key); public static bool GetKey(KeyCode key)=>Down.Contains(key);}
-public enum KeyCode{None=0,Return=13,Escape=27,Space=32,Alpha0=48,Alpha1,Alpha2,Alpha3,Alpha4,Alpha5,Alpha6,Alpha7,Alpha8,Alpha9,A=97,B,C,D,E,F,G,H,I,J,K,L,M,N,O,P,Q,R,S,T,U,V,W,X,Y,Z,F1=282,F2,F3,F4,F5,F6,F7,F8,F9,F10,F11,F12}
+public static class Input{internal static HashSet<KeyCode> Down=new(); public static bool GetKeyDown(KeyCode key)=>Down.Contains(key);}
+public enum KeyCode{Return=13,Space=32,Alpha1=49,Alpha2,Alpha3,F=102,N=110,Y=121,F8=289}
 public static class AudioListener{public static float volume{get;set;}=1;}

@@ -42,7 +42,6 @@ public struct Matrix4x4
  // Row-major and never changed after creation, so copies may share the array; default reads as identity.
  float[] m;
  float At(int r,int c)=>m==null?(r==c?1:0):m[r*4+c];
- public static Matrix4x4 identity=>default;
  public static Matrix4x4 operator*(Matrix4x4 a,Matrix4x4 b){var v=new float[16];for(int i=0;i<16;i++)for(int k=0;k<4;k++)v[i]+=a.At(i/4,k)*b.At(k,i%4);return new(){m=v};}
  static Matrix4x4 Of(params float[] v)=>new(){m=v};
  public static Matrix4x4 Translate(Vector3 t)=>Of(1,0,0,t.x,0,1,0,t.y,0,0,1,t.z,0,0,0,1);
@@ -53,6 +52,6 @@ public struct Matrix4x4
 }
 public static class Mathf
 {
- public static float Clamp(float v,float min,float max)=>Math.Clamp(v,min,max); public static float Clamp01(float v)=>Math.Clamp(v,0,1);
- public static float Max(float a,float b)=>Math.Max(a,b); public static float Min(float a,float b)=>Math.Min(a,b); public static float Abs(float v)=>Math.Abs(v);
+ public static float Clamp(float v,float min,float max)=>Math.Clamp(v,min,max);
+ public static float Max(float a,float b)=>Math.Max(a,b); public static float Abs(float v)=>Math.Abs(v);
 }

@@ -42,7 +42,6 @@ public class GameObject:Object
   foreach(Type c in components)if(!typeof(Transform).IsAssignableFrom(c))AddComponent(c);
  }
  public Transform transform{get;private set;}
- public Scene scene=>new(){i=transform.root.go.si};
  public bool activeSelf=>act;
  public bool activeInHierarchy=>act&&!dead&&(transform.p==null||transform.p.go.activeInHierarchy);
  public void SetActive(bool value){bool was=activeInHierarchy;act=value;if(was!=activeInHierarchy)Walk(!was);}
@@ -74,7 +73,6 @@ public class GameObject:Object
   return c;
  }
  public T GetComponent<T>()=>GetComponents<T>().FirstOrDefault();
- public Component GetComponent(Type type)=>comps.FirstOrDefault(c=>c&&type.IsInstanceOfType(c));
  public T[] GetComponents<T>()=>comps.Where(c=>c).OfType<T>().ToArray();
  public T GetComponentInChildren<T>(bool includeInactive=false)=>GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
  public T[] GetComponentsInChildren<T>(bool includeInactive=false){var l=new List<T>();Collect(l,includeInactive);return l.ToArray();}
@@ -85,7 +83,7 @@ public class Component:Object
 {
  internal GameObject go;
  public GameObject gameObject=>go; public Transform transform=>go.transform;
- public T GetComponent<T>()=>go.GetComponent<T>(); public Component GetComponent(Type type)=>go.GetComponent(type); public T[] GetComponents<T>()=>go.GetComponents<T>();
+ public T GetComponent<T>()=>go.GetComponent<T>(); public T[] GetComponents<T>()=>go.GetComponents<T>();
  public T GetComponentInChildren<T>(bool includeInactive=false)=>go.GetComponentInChildren<T>(includeInactive);
  public T[] GetComponentsInChildren<T>(bool includeInactive=false)=>go.GetComponentsInChildren<T>(includeInactive);
  public T GetComponentInParent<T>()=>go.GetComponentInParent<T>();
@@ -114,7 +112,6 @@ public class Transform:Component,IEnumerable
  public bool IsChildOf(Transform parent)=>this==parent||p!=null&&p.IsChildOf(parent);
  public Transform Find(string n){Transform t=this;foreach(var s in n.Split('/'))if((t=t.kids.Find(k=>k.name==s))==null)break;return t;}
  public IEnumerator GetEnumerator()=>kids.ToArray().GetEnumerator();
- public void SetAsLastSibling(){p?.kids.Remove(this);p?.kids.Add(this);}
  public void SetParent(Transform parent)=>SetParent(parent,true);
  public void SetParent(Transform parent,bool worldPositionStays){bool was=go.activeInHierarchy;Vector3 w=position;Link(parent);if(worldPositionStays)position=w;if(was!=go.activeInHierarchy)go.Walk(!was);}
  // A root keeps the scene of the hierarchy it left.
@@ -140,7 +137,6 @@ public sealed class RectTransform:Transform
 public class Behaviour:Component
 {
  internal bool en=true,awoken,started;
- public bool enabled{get=>en;set{if(en==value)return;en=value;if(awoken&&go.activeInHierarchy)Send(value?"OnEnable":"OnDisable");}}
  public bool isActiveAndEnabled=>en&&this&&go.activeInHierarchy;
  internal void Stop()=>EngineHost.Routines.ForEach(r=>{if(r.o==this)r.done=true;});
 }
@@ -148,13 +144,12 @@ public class MonoBehaviour:Behaviour
 {
  public Coroutine StartCoroutine(IEnumerator routine){var c=new Coroutine{o=this};c.s.Push(routine);c.Step();if(!c.done)EngineHost.Routines.Add(c);return c;}
  public void StopCoroutine(Coroutine routine){if(routine!=null)routine.done=true;}
- public void StopAllCoroutines()=>Stop();
 }
 public class YieldInstruction{}
 public sealed class Coroutine:YieldInstruction
 {
- internal MonoBehaviour o;internal Stack<IEnumerator> s=new();internal object w;internal float t;internal int f;internal bool done;
- internal bool Ready=>f<Time.frameCount&&w switch{WaitForSeconds=>Time.time>=t,Coroutine c=>c.done,_=>true};
+ internal MonoBehaviour o;internal Stack<IEnumerator> s=new();internal object w;internal int f;internal bool done;
+ internal bool Ready=>f<Time.frameCount&&w switch{Coroutine c=>c.done,_=>true};
  // Runs to the next yield; a yielded IEnumerator (CustomYieldInstruction too) runs nested, its caller resumes after it.
  internal void Step()
  {
@@ -162,13 +157,11 @@ public sealed class Coroutine:YieldInstruction
   {
    var e=s.Peek();bool more;try{more=e.MoveNext();}catch(Exception x){Debug.LogException(x);break;}
    if(!more){s.Pop();continue;}
-   if((w=e.Current) is IEnumerator n)s.Push(n);else{if(w is WaitForSeconds ws)t=Time.time+ws.s;return;}
+   if((w=e.Current) is IEnumerator n)s.Push(n);else return;
   }
   done=true;
  }
 }
-public sealed class WaitForSeconds:YieldInstruction{internal float s;public WaitForSeconds(float seconds){s=seconds;}}
-public sealed class WaitForEndOfFrame:YieldInstruction{}
 public abstract class CustomYieldInstruction:IEnumerator{public abstract bool keepWaiting{get;} public object Current=>null; public bool MoveNext()=>keepWaiting; public void Reset(){}}
 public class WaitForSecondsRealtime:CustomYieldInstruction
 {
@@ -178,6 +171,5 @@ public class WaitForSecondsRealtime:CustomYieldInstruction
 }
 public class ScriptableObject:Object
 {
- public static T CreateInstance<T>() where T:ScriptableObject=>(T)Activator.CreateInstance(typeof(T),true);
 }
 public static class Resources{public static T[] FindObjectsOfTypeAll<T>() where T:Object=>Object.All.OfType<T>().Where(o=>o).ToArray();}

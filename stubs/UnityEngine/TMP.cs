@@ -13,8 +13,8 @@ namespace UnityEngine
 }
 namespace TMPro
 {
- [Flags] public enum FontStyles{Normal=0,Bold=1,Italic=2,Underline=4}
- public enum TextAlignmentOptions{TopLeft=257,Left=513,Center=514,Right=516}
+ [Flags] public enum FontStyles{Bold=1}
+ public enum TextAlignmentOptions{TopLeft=257,Left=513}
  public class TMP_TextElement{public uint unicode{get;set;}}
  public class TMP_Character:TMP_TextElement{}
  public struct TMP_CharacterInfo{public TMP_TextElement textElement;}

@@ -2,7 +2,7 @@
 namespace UnityEngine.EventSystems{public abstract class UIBehaviour:MonoBehaviour{} public class EventTrigger:MonoBehaviour{}}
 namespace UnityEngine
 {
- public enum TextAnchor{UpperLeft,UpperCenter,UpperRight,MiddleLeft,MiddleCenter,MiddleRight,LowerLeft,LowerCenter,LowerRight}
+ public enum TextAnchor{UpperLeft}
  public sealed class Canvas:Behaviour{}
  public sealed class GUIStyle{} public sealed class GUISkin{public GUIStyle box{get;}=new();}
  public static class GUI{public static GUISkin skin{get;}=new();}
@@ -21,7 +21,7 @@ namespace UnityEngine
 }
 namespace UnityEngine.UI
 {
- public struct Navigation{public enum Mode{None=0,Horizontal=1,Vertical=2,Automatic=3,Explicit=4} public Mode mode{get;set;}}
+ public struct Navigation{public enum Mode{Automatic=3} public Mode mode{get;set;}}
  public class Selectable:UIBehaviour{public bool interactable{get;set;}=true; public Navigation navigation{get;set;}}
  public class Button:Selectable{public class ButtonClickedEvent:UnityEvent{} public ButtonClickedEvent onClick{get;set;}=new();}
  public abstract class Graphic:UIBehaviour{public Color color{get;set;}=Color.white; public bool raycastTarget{get;set;}=true; public RectTransform rectTransform=>transform as RectTransform;}
@@ -30,5 +30,5 @@ namespace UnityEngine.UI
  public class LayoutElement:UIBehaviour{public bool ignoreLayout{get;set;} public float minHeight{get;set;} public float preferredHeight{get;set;} public float flexibleHeight{get;set;}}
  public abstract class LayoutGroup:UIBehaviour{public TextAnchor childAlignment{get;set;}}
  public abstract class HorizontalOrVerticalLayoutGroup:LayoutGroup{public float spacing{get;set;} public bool childControlWidth{get;set;} public bool childControlHeight{get;set;} public bool childForceExpandWidth{get;set;}=true; public bool childForceExpandHeight{get;set;}=true;}
- public class VerticalLayoutGroup:HorizontalOrVerticalLayoutGroup{} public class HorizontalLayoutGroup:HorizontalOrVerticalLayoutGroup{}
+ public class VerticalLayoutGroup:HorizontalOrVerticalLayoutGroup{}
 }

@@ -9,9 +9,9 @@ public enum ClientState{PeerCreated,Authenticating,DisconnectingFromMasterServer
 public enum DisconnectCause{None,ExceptionOnConnect,ServerAddressInvalid,Exception,ClientTimeout,DisconnectByServerLogic,DisconnectByClientLogic}
 public enum AuthModeOption{Auth}
 public enum ReceiverGroup:byte{Others,All,MasterClient}
-public class AuthenticationValues{public AuthenticationValues(){}public AuthenticationValues(string userId){UserId=userId;}public string UserId{get;set;}}
+public class AuthenticationValues{public AuthenticationValues(string userId){UserId=userId;}public string UserId{get;set;}}
 public class AppSettings{public string AppIdRealtime,AppVersion,Server;public int Port;public bool UseNameServer=true,EnableProtocolFallback=true,EnableLobbyStatistics;public ConnectionProtocol Protocol;public AuthModeOption AuthMode;}
-public struct PhotonPortDefinition{public ushort NameServerPort,MasterServerPort,GameServerPort;}
+public struct PhotonPortDefinition{public ushort MasterServerPort,GameServerPort;}
 public class TypedLobby{public static readonly TypedLobby Default=new();}
 public class WebFlags{}
 public class EnterRoomParams{public string RoomName;public RoomOptions RoomOptions;}
@@ -24,7 +24,6 @@ public class Player
  public int ActorNumber{get;internal set;}
  public bool IsLocal{get;}
  public Hashtable CustomProperties{get;}=new();
- public bool IsMasterClient=>_c.CurrentRoom?.MasterClientId==ActorNumber;
  public bool SetCustomProperties(Hashtable propertiesToSet,Hashtable expectedValues=null,WebFlags webFlags=null)=>_c.SetProperties(ActorNumber,propertiesToSet,this);
  // String keys are custom properties (null removes one); byte keys are Photon's.
  internal static void Merge(Hashtable into,Hashtable h){foreach(var e in h??new())if(e.Key is not byte)if(e.Value==null)into.Remove(e.Key);else into[e.Key]=e.Value;}
@@ -42,7 +41,6 @@ public class Room
  public Hashtable CustomProperties{get;}=new();
  public int MasterClientId=>Players.Count==0?0:Players.Keys.Min();
  public Player GetPlayer(int id)=>Players.GetValueOrDefault(id);
- public bool SetCustomProperties(Hashtable propertiesToSet,Hashtable expectedProperties=null,WebFlags webFlags=null)=>_c.SetProperties(0,propertiesToSet,null);
  internal void Apply(Hashtable h){Player.Merge(CustomProperties,h);if(h?[(byte)255] is byte m)MaxPlayers=m;if(h?[(byte)253] is bool o)IsOpen=o;}
 }
 public class LoadBalancingPeer:PhotonPeer
@@ -75,7 +73,6 @@ public class LoadBalancingClient:IPhotonPeerListener
  public Room CurrentRoom{get;private set;}
  public Player LocalPlayer{get;}
  public bool IsConnected=>State!=ClientState.PeerCreated&&State!=ClientState.Disconnected;
- public bool IsConnectedAndReady=>State is ClientState.ConnectedToMasterServer or ClientState.Joined;
  public bool InRoom=>State==ClientState.Joined;
  public event Action<OperationResponse> OpResponseReceived;
  public event Action<EventData> EventReceived;
@@ -114,8 +111,6 @@ public class LoadBalancingClient:IPhotonPeerListener
   var props=new Hashtable();foreach(var e in LocalPlayer.CustomProperties)props[e.Key]=e.Value;op[249]=props;
   return LoadBalancingPeer.SendOperation(_create?(byte)227:(byte)226,op,SendOptions.SendReliable);
  }
- // Leaving drops the game server connection; the client then returns to the master.
- public bool OpLeaveRoom(bool becomeInactive){if(!InRoom)return false;State=ClientState.Leaving;LoadBalancingPeer.Disconnect();return true;}
  // In a room the change applies when the server broadcasts it; outside one the local player keeps it for the next join.
  internal bool SetProperties(int actor,Hashtable props,Player local)
  {

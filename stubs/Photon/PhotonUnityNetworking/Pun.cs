@@ -8,7 +8,7 @@ using Photon.Realtime;
 using UnityEngine;
 using Hashtable=ExitGames.Client.Photon.Hashtable;
 namespace Photon.Pun;
-public enum RpcTarget{All,Others,MasterClient,AllBuffered,OthersBuffered,AllViaServer,AllBufferedViaServer}
+public enum RpcTarget{All,Others,MasterClient,AllBuffered,OthersBuffered,AllViaServer}
 [AttributeUsage(AttributeTargets.Method)]public sealed class PunRPC:Attribute{}
 public interface IPunPrefabPool{GameObject Instantiate(string prefabId,Vector3 position,Quaternion rotation);void Destroy(GameObject gameObject);}
 public static class PhotonNetwork
@@ -29,18 +29,14 @@ public static class PhotonNetwork
  static void Floats<T>(char code){var f=typeof(T).GetFields(BindingFlags.Public|BindingFlags.Instance);PhotonPeer.RegisterType(typeof(T),(byte)code,o=>f.SelectMany(x=>BitConverter.GetBytes((float)x.GetValue(o))).ToArray(),b=>{object o=default(T);for(int i=0;i<f.Length;i++)f[i].SetValue(o,BitConverter.ToSingle(b,i*4));return o;});}
  public static ClientState NetworkClientState=>NetworkingClient.State;
  public static bool IsConnected=>NetworkingClient.IsConnected;
- public static bool IsConnectedAndReady=>NetworkingClient.IsConnectedAndReady;
  public static bool InRoom=>NetworkingClient.InRoom;
  public static Room CurrentRoom=>NetworkingClient.CurrentRoom;
  public static Player LocalPlayer=>NetworkingClient.LocalPlayer;
  public static bool IsMasterClient=>InRoom&&CurrentRoom.MasterClientId==LocalPlayer.ActorNumber;
- public static Player[] PlayerList=>CurrentRoom?.Players.Values.OrderBy(p=>p.ActorNumber).ToArray()??new Player[0];
  public static string ServerAddress=>NetworkingClient.CurrentServerAddress;
  public static PhotonPortDefinition ServerPortOverrides{get=>NetworkingClient.ServerPortOverrides;set=>NetworkingClient.ServerPortOverrides=value;}
  public static AuthenticationValues AuthValues{get=>NetworkingClient.AuthValues;set=>NetworkingClient.AuthValues=value;}
  public static int GetPing()=>NetworkingClient.LoadBalancingPeer.RoundTripTime;
- // The stock cloud settings: no Photon cloud is reachable here, so they name no server and fail.
- public static bool ConnectUsingSettings()=>ConnectUsingSettings(new AppSettings{AppIdRealtime=NetworkingClient.AppId});
  public static bool ConnectUsingSettings(AppSettings appSettings,bool startInOfflineMode=false)
  {
   if(IsConnected||string.IsNullOrEmpty(appSettings.Server))return false;
@@ -50,7 +46,6 @@ public static class PhotonNetwork
  }
  public static bool CreateRoom(string roomName,RoomOptions roomOptions=null,TypedLobby typedLobby=null,string[] expectedUsers=null)=>NetworkingClient.OpCreateRoom(new(){RoomName=roomName,RoomOptions=roomOptions});
  public static bool JoinRoom(string roomName,string[] expectedUsers=null)=>NetworkingClient.OpJoinRoom(new(){RoomName=roomName});
- public static bool LeaveRoom(bool becomeInactive=true)=>NetworkingClient.OpLeaveRoom(becomeInactive);
  public static void Disconnect()=>NetworkingClient.Disconnect();
  public static void AddCallbackTarget(object target)=>NetworkingClient.AddCallbackTarget(target);
  public static void RemoveCallbackTarget(object target)=>NetworkingClient.RemoveCallbackTarget(target);
@@ -92,14 +87,12 @@ public static class PhotonNetwork
   // The pool may hand the object out inactive, so that its views have their ids before Awake.
   go.SetActive(true);return go;
  }
- public static void Destroy(GameObject targetGo){PhotonView v=targetGo.GetComponent<PhotonView>();if(v!=null)RaiseEvent(204,v.ViewID,null,SendOptions.SendReliable);PrefabPool.Destroy(targetGo);}
  // A player who leaves takes the objects they instantiated along.
  static void OnEvent(EventData e)
  {
-  var h=e.CustomData as Hashtable;PhotonView v=e.CustomData is int id?GetPhotonView(id):null;
+  var h=e.CustomData as Hashtable;
   if(e.Code==200)Execute(h,CurrentRoom?.GetPlayer(e.Sender));
   if(e.Code==202){var ids=(int[])h[(byte)4];Spawn((string)h[(byte)0],(Vector3)h[(byte)1],(Quaternion)h[(byte)2],h[(byte)5] as object[],e.Sender,ref ids);}
-  if(e.Code==204&&v!=null)PrefabPool.Destroy(v.gameObject);
   if(e.Code==254)foreach(PhotonView left in Views.Values.ToArray())if(left!=null&&left.Root&&left.OwnerActorNr==e.Sender)PrefabPool.Destroy(left.gameObject);
  }
 }
@@ -120,7 +113,6 @@ public class PhotonView:MonoBehaviour
  public int ViewID{get=>_id;set{int old=_id;_id=value;PhotonNetwork.Register(this,old);}}
  public object[] InstantiationData{get;set;}
  public int OwnerActorNr=>_id/PhotonNetwork.MAX_VIEW_IDS;
- public Player Owner=>PhotonNetwork.CurrentRoom?.GetPlayer(OwnerActorNr);
  // Outside a room every view is this client's.
  public bool IsMine=>!PhotonNetwork.InRoom||(OwnerActorNr==0?PhotonNetwork.IsMasterClient:OwnerActorNr==PhotonNetwork.LocalPlayer.ActorNumber);
  public void RPC(string methodName,RpcTarget target,params object[] parameters)=>PhotonNetwork.RPC(this,methodName,target,parameters);
