@@ -25,6 +25,8 @@ public class SteamTests
         var host = new GameProcess(folder, SteamEnv(shared, 1));
         host.Send("wait 1"); host.Send("click ONLINE"); host.Send("wait 0.3"); host.Send("click Создать лобби");
         Assert.True(host.WaitForTrace("steam_lobby_created") && host.WaitForTrace("room_joined", 60), host.Stdout);
+        // The page turns the invite button on in the frame after the room is ready; a user sees it first.
+        host.Send("wait 0.5");
         return host;
     }
 
