@@ -125,7 +125,6 @@ public class SteamTests
         var peers = new Dictionary<string, EndPoint>();
         foreach (Socket server in new[] { master, master, game }) { string text = Receive(server, out EndPoint from); peers[text] = from; server.SendTo(Encoding.ASCII.GetBytes(text + "!"), from); }
         Assert.Equal(3, peers.Values.Distinct().Count());
-        Assert.Equal(3, host.FlowCount);
         Carry();
         Assert.Equal(("a!", "b!", "c!"), (Receive(a, out _), Receive(b, out _), Receive(c, out _)));
     }
@@ -142,8 +141,10 @@ public class SteamTests
         using var host = UdpTunnel.CreateHost(Port(master), Port(game), _ => { });
         var frame = new byte[length]; frame[0] = channel; frame[1] = 7;
         host.ReceiveFrame(frame);
-        Assert.Equal(opens ? 1 : 0, host.FlowCount);
-        if (opens) Assert.Equal(length - 5, (channel == 0 ? master : game).Receive(new byte[2048]));
+        Thread.Sleep(100);
+        // A well-formed frame's payload reaches the server of its channel; anything else reaches none.
+        Socket target = channel == 0 ? master : game, other = channel == 0 ? game : master;
+        Assert.Equal((opens ? length - 5 : 0, 0), (target.Available, other.Available));
     }
 
     [Fact]

@@ -48,7 +48,6 @@ public sealed class UdpTunnel : IDisposable
 
     public int MasterPort => Port(0);
     public int GamePort => Port(1);
-    public int FlowCount => _flows.Count;
     private int Port(int channel) => _targets?[channel] ?? ((IPEndPoint)_listen[channel].LocalEndPoint).Port;
 
     private static Socket Bind(int connectTo = 0)
