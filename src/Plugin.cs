@@ -709,7 +709,10 @@ namespace RoundsP2P.Plugin
         internal void StartSteamClient(int master,int game,string room)=>BeginSteam(new PrototypeOptions(PrototypeRole.Client,"127.0.0.1","127.0.0.1",room,master,game,40));
         private void BeginSteam(PrototypeOptions options)
         {
-            _usingSteam=true;_steamPlayerJoined=false;_steamOptions=options;Begin(options.Role);
+            _usingSteam=true;_steamPlayerJoined=false;_steamOptions=options;
+            // A Begin that throws before the session is active leaves StopSession nothing to reset,
+            // so the Steam flags are cleared here; later direct sessions must not inherit them.
+            try{Begin(options.Role);}catch{_usingSteam=false;_steamOptions=null;throw;}
             // Begin reports its own errors through Fail, so a session that is still inactive here
             // has failed. The throw passes that failure to the Steam caller.
             if(!_active) throw new InvalidOperationException("Не удалось подготовить игровую сессию.");

@@ -85,6 +85,33 @@ public class SteamTests
         Assert.True(survivor.WaitForTrace("session_stopped"), survivor.Stdout);
     }
 
+    /// <summary>A Steam join that a running game refuses must leave no Steam options behind for the next direct host.</summary>
+    [Fact]
+    public void Steam_join_refused_in_a_running_game_leaves_the_next_direct_host_its_own_settings()
+    {
+        string folder = GameProcess.NewFolder(), shared = NewShared();
+        string[] ports = ["--rounds-p2p-master-port=" + GameProcess.FreeUdpPort(), "--rounds-p2p-game-port=" + GameProcess.FreeUdpPort()];
+        using var guest = new GameProcess(folder, SteamEnv(shared, 2), [.. ports, "--rounds-p2p-role=Host"]);
+        Assert.True(guest.WaitForTrace("room_joined"), guest.Stdout);
+        using var host = new GameProcess(folder, SteamEnv(shared, 1), [.. ports, "--rounds-p2p-role=Client", "--rounds-p2p-host=127.0.0.1"]);
+        Assert.True(host.WaitForTrace("room_joined"), host.Stdout);
+        // The direct match has begun; the client goes back to the menu, and the direct host's server
+        // dies, which leaves that host in the arena with no session.
+        host.Send("wait 0.5"); host.Send("key F8"); host.Send("click Disconnect prototype");
+        Assert.True(host.WaitForTrace("session_stopped"), host.Stdout);
+        System.Diagnostics.Process.GetProcessById(int.Parse(Regex.Match(guest.Trace, @"server_started\tpid=(\d+)").Groups[1].Value)).Kill();
+        Assert.True(guest.WaitFor(() => guest.Trace, "The hosted server exited.", 20), guest.Stdout);
+        host.Send("wait 1"); host.Send("click ONLINE"); host.Send("wait 0.3"); host.Send("click Создать лобби");
+        Assert.True(host.WaitForTrace("steam_lobby_created") && host.WaitFor(() => host.Trace.Split("\tsteam_lobby_created\t")[^1], "\troom_joined\t", 60), host.Stdout);
+        host.Send("wait 0.5"); host.Send("click Пригласить друга");
+        Assert.True(guest.WaitForTrace("steam_session_failed"), guest.Stdout);
+        Assert.Contains("Leave the current game", guest.Trace);
+        string After() => guest.Trace.Split("\tsteam_session_failed\t")[^1];
+        guest.Send("wait 1"); guest.Send("click Host on this PC");
+        Assert.True(guest.WaitFor(After, "\troom_joined\tactor=1", 30), guest.Trace);
+        Assert.Contains("Connecting to 127.0.0.1:" + ports[0].Split('=')[1], After());
+    }
+
     [Fact]
     public void Online_without_steam_settings_says_steam_is_unavailable()
     {
