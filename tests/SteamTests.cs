@@ -90,7 +90,8 @@ public class SteamTests
     public void Steam_join_refused_in_a_running_game_leaves_the_next_direct_host_its_own_settings()
     {
         string folder = GameProcess.NewFolder(), shared = NewShared();
-        string[] ports = ["--rounds-p2p-master-port=" + GameProcess.FreeUdpPort(), "--rounds-p2p-game-port=" + GameProcess.FreeUdpPort()];
+        int master = GameProcess.FreeUdpPort();
+        string[] ports = ["--rounds-p2p-master-port=" + master, "--rounds-p2p-game-port=" + GameProcess.FreeUdpPort()];
         using var guest = new GameProcess(folder, SteamEnv(shared, 2), [.. ports, "--rounds-p2p-role=Host"]);
         Assert.True(guest.WaitForTrace("room_joined"), guest.Stdout);
         using var host = new GameProcess(folder, SteamEnv(shared, 1), [.. ports, "--rounds-p2p-role=Client", "--rounds-p2p-host=127.0.0.1"]);
@@ -109,7 +110,7 @@ public class SteamTests
         string After() => guest.Trace.Split("\tsteam_session_failed\t")[^1];
         guest.Send("wait 1"); guest.Send("click Host on this PC");
         Assert.True(guest.WaitFor(After, "\troom_joined\tactor=1", 30), guest.Trace);
-        Assert.Contains("Connecting to 127.0.0.1:" + ports[0].Split('=')[1], After());
+        Assert.Contains("Connecting to 127.0.0.1:" + master, After());
     }
 
     [Fact]
