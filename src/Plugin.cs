@@ -168,14 +168,13 @@ namespace RoundsP2P.Plugin
         private static bool UseStockFailureHandling()=>Instance==null || !Instance.Active;
         private void OnOperationResponse(OperationResponse response)
         {
-            // Only failed CreateGame (227) and JoinGame (226) responses are recorded. The Connect
-            // loop picks up the message and fails the session.
-            if(_active && response.ReturnCode!=0 && (response.OperationCode==227 || response.OperationCode==226)) _operationError="Room operation failed ("+response.ReturnCode+"): "+response.DebugMessage;
+            // Only failed CreateGame and JoinGame responses are recorded. The Connect loop picks up
+            // the message and fails the session.
+            if(_active && response.ReturnCode!=0 && (response.OperationCode==OperationCode.CreateGame || response.OperationCode==OperationCode.JoinGame)) _operationError="Room operation failed ("+response.ReturnCode+"): "+response.DebugMessage;
         }
 
         private PrototypeOptions Options(PrototypeRole role)
         {
-            PrototypeRole parsedRole=role;
             string host=CommandLineValue("--rounds-p2p-host=")??_host.Value;
             string advertised=CommandLineValue("--rounds-p2p-advertised=")??_advertised.Value;
             string room=CommandLineValue("--rounds-p2p-room=")??_room.Value;
@@ -183,7 +182,7 @@ namespace RoundsP2P.Plugin
             // culture. An invalid value throws, and the caller of Begin reports it.
             int master=int.Parse(CommandLineValue("--rounds-p2p-master-port=")??_masterPort.Value.ToString(CultureInfo.InvariantCulture),CultureInfo.InvariantCulture);
             int game=int.Parse(CommandLineValue("--rounds-p2p-game-port=")??_gamePort.Value.ToString(CultureInfo.InvariantCulture),CultureInfo.InvariantCulture);
-            return new PrototypeOptions(parsedRole,host,advertised,room,master,game,_timeout.Value);
+            return new PrototypeOptions(role,host,advertised,room,master,game,_timeout.Value);
         }
 
         private void Begin(PrototypeRole role)

@@ -14,6 +14,7 @@ public class AppSettings{public string AppIdRealtime,AppVersion,Server;public in
 public struct PhotonPortDefinition{public ushort MasterServerPort,GameServerPort;}
 public class TypedLobby{public static readonly TypedLobby Default=new();}
 public class WebFlags{}
+public class OperationCode{public const byte CreateGame=227,JoinGame=226;}
 public class EnterRoomParams{public string RoomName;public RoomOptions RoomOptions;}
 public class RaiseEventOptions{public ReceiverGroup Receivers;}
 public class RoomOptions{public bool IsVisible=true,IsOpen=true;public byte MaxPlayers;public Hashtable CustomRoomProperties;}
@@ -109,7 +110,7 @@ public class LoadBalancingClient:IPhotonPeerListener
   var op=new Dictionary<byte,object>();if(_room!=null)op[255]=_room;
   if(_create)LoadBalancingPeer.RoomOptionsToOpParameters(op,_options,_onGame);
   var props=new Hashtable();foreach(var e in LocalPlayer.CustomProperties)props[e.Key]=e.Value;op[249]=props;
-  return LoadBalancingPeer.SendOperation(_create?(byte)227:(byte)226,op,SendOptions.SendReliable);
+  return LoadBalancingPeer.SendOperation(_create?OperationCode.CreateGame:OperationCode.JoinGame,op,SendOptions.SendReliable);
  }
  // In a room the change applies when the server broadcasts it; outside one the local player keeps it for the next join.
  internal bool SetProperties(int actor,Hashtable props,Player local)
@@ -140,13 +141,13 @@ public class LoadBalancingClient:IPhotonPeerListener
   byte op=r.OperationCode;
   if(op==230&&!_onGame){State=ClientState.ConnectedToMasterServer;Call("OnConnectedToMaster");}
   else if(op==230){State=ClientState.ConnectedToGameServer;if(SendEnter())State=ClientState.Joining;}
-  else if(op is 227 or 226&&r.ReturnCode!=0)
+  else if(op is OperationCode.CreateGame or OperationCode.JoinGame&&r.ReturnCode!=0)
   {
    if(_onGame){State=ClientState.DisconnectingFromGameServer;LoadBalancingPeer.Disconnect();}else State=ClientState.ConnectedToMasterServer;
    Call(_create?"OnCreateRoomFailed":"OnJoinRoomFailed",r.ReturnCode,r.DebugMessage);
   }
-  else if(op is 227 or 226&&!_onGame){_game=r[230] as string;_room=r[255] as string??_room;State=ClientState.DisconnectingFromMasterServer;LoadBalancingPeer.Disconnect();}
-  else if(op is 227 or 226)
+  else if(op is OperationCode.CreateGame or OperationCode.JoinGame&&!_onGame){_game=r[230] as string;_room=r[255] as string??_room;State=ClientState.DisconnectingFromMasterServer;LoadBalancingPeer.Disconnect();}
+  else if(op is OperationCode.CreateGame or OperationCode.JoinGame)
   {
    var room=new Room(this,_room);room.Apply(r[248] as Hashtable);LocalPlayer.ActorNumber=(int)r[254];LocalPlayer.CustomProperties.Clear();
    foreach(var e in (Hashtable)r[249]){var p=(int)e.Key==LocalPlayer.ActorNumber?LocalPlayer:new Player(this,(int)e.Key,false);Player.Merge(p.CustomProperties,e.Value as Hashtable);room.Players[p.ActorNumber]=p;}
