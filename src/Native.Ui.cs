@@ -421,43 +421,41 @@ namespace RoundsP2P.Plugin
                 _counter = counter;
             }
 
-            RectTransform root = _root;
-            TextMeshProUGUI team0 = _team0, team1 = _team1, ping = _ping;
-            Vector2 p1 = GetRowEnd(row0, root, counter.p1Platform, out float h1);
-            Vector2 p2 = GetRowEnd(row1, root, counter.p2Platform, out float h2);
+            Vector2 p1 = GetRowEnd(row0, _root, counter.p1Platform, out float h1);
+            Vector2 p2 = GetRowEnd(row1, _root, counter.p2Platform, out float h2);
             // The shared size comes from the taller row, clamped to 16..48. With rows 20 and 60
             // tall, size is 48 and the counts start 16.8 units past the rightmost row end.
             float size = Mathf.Clamp(Mathf.Max(h1, h2), 16f, 48f);
             float x = Mathf.Max(p1.x, p2.x) + size * 0.35f;
-            Place(team0, x, p1.y, size * 2.5f, size);
-            Place(team1, x, p2.y, size * 2.5f, size);
+            Place(_team0, x, p1.y, size * 2.5f, size);
+            Place(_team1, x, p2.y, size * 2.5f, size);
             // The ping is centred between the rows and starts 2.8×size to the right, past the
             // 2.5×size count labels. With size 40 that is 112 units, and its font is 32.8.
-            Place(ping, x + size * 2.8f, (p1.y + p2.y) * 0.5f, size * 6f, size * 0.82f);
-            team0.color = PlayerSkinBank.GetPlayerSkinColors(0).winText;
-            team1.color = PlayerSkinBank.GetPlayerSkinColors(1).winText;
+            Place(_ping, x + size * 2.8f, (p1.y + p2.y) * 0.5f, size * 6f, size * 0.82f);
+            _team0.color = PlayerSkinBank.GetPlayerSkinColors(0).winText;
+            _team1.color = PlayerSkinBank.GetPlayerSkinColors(1).winText;
 
             // Text is only reassigned when the value changes, which avoids rebuilding the label
             // every frame.
             if (_shownTeam0 != team0Wins)
             {
-                team0.text = team0Wins.ToString(CultureInfo.InvariantCulture);
+                _team0.text = team0Wins.ToString(CultureInfo.InvariantCulture);
                 _shownTeam0 = team0Wins;
             }
             if (_shownTeam1 != team1Wins)
             {
-                team1.text = team1Wins.ToString(CultureInfo.InvariantCulture);
+                _team1.text = team1Wins.ToString(CultureInfo.InvariantCulture);
                 _shownTeam1 = team1Wins;
             }
             if (_shownPing != peerPingMs)
             {
-                ping.text = peerPingMs.HasValue
+                _ping.text = peerPingMs.HasValue
                     ? "Ping " + peerPingMs.Value.ToString(CultureInfo.InvariantCulture) + " ms"
                     : "Ping —";
                 _shownPing = peerPingMs;
             }
-            if (!root.gameObject.activeSelf)
-                root.gameObject.SetActive(true);
+            if (!_root.gameObject.activeSelf)
+                _root.gameObject.SetActive(true);
         }
 
         private static TextMeshProUGUI CreateLabel(RectTransform root, string name)
