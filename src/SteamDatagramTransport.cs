@@ -13,7 +13,6 @@ internal sealed class SteamDatagramTransport : IDisposable
     /// Host and client must use the same virtual port.
     /// </summary>
     internal const int VirtualPort = 93;
-    private const int UnreliableNoNagle = 1;
     private const int MaximumBufferedBytes = 77184 * 2;
     private readonly UdpTunnel _tunnel;
     private readonly Action<string> _log;
@@ -45,11 +44,11 @@ internal sealed class SteamDatagramTransport : IDisposable
         _onConnected = onConnected; _onClosed = onClosed; _log = log;
         _hello = Encoding.ASCII.GetBytes("ROUNDS-P2P/1\n" + token);
         // The hello must fit in the 1206-byte send buffer.
-        if (_hello.Length > 1206)
+        if (_hello.Length > UdpTunnel.MaxFrame)
             throw new ArgumentException("Steam session handshake is too large.", nameof(token));
         // One unmanaged buffer is shared by the hello and every outgoing frame. Its size matches
         // the largest message accepted on receive.
-        _sendBuffer = Marshal.AllocHGlobal(1206);
+        _sendBuffer = Marshal.AllocHGlobal(UdpTunnel.MaxFrame);
         UdpTunnel? tunnel = null;
         try
         {
@@ -171,7 +170,7 @@ internal sealed class SteamDatagramTransport : IDisposable
         }
         else PeerPingMilliseconds = default;
         if (SteamNetworkingSockets.GetConnectionInfo(_connection, out var info))
-            Route = (info.m_nFlags & 16) != 0
+            Route = (info.m_nFlags & Constants.k_nSteamNetworkConnectionInfoFlags_Relayed) != 0
                 ? "relay" : "direct";
         int count = SteamNetworkingSockets.ReceiveMessagesOnConnection(_connection, _messages, _messages.Length);
         if (count < 0)
@@ -185,7 +184,7 @@ internal sealed class SteamDatagramTransport : IDisposable
             {
                 var message = Marshal.PtrToStructure<SteamNetworkingMessage_t>(_messages[i]);
                 if (!message.m_conn.Equals(_connection) || message.m_cbSize < 6
-                    || message.m_cbSize > 1206)
+                    || message.m_cbSize > UdpTunnel.MaxFrame)
                     continue;
                 var data = new byte[message.m_cbSize];
                 Marshal.Copy(message.m_pData, data, 0, data.Length);
@@ -249,7 +248,7 @@ internal sealed class SteamDatagramTransport : IDisposable
         if (!IsConnected || _congested) return;
         Marshal.Copy(frame, 0, _sendBuffer, frame.Length);
         var result = SteamNetworkingSockets.SendMessageToConnection(
-            _connection, _sendBuffer, (uint)frame.Length, UnreliableNoNagle, out _);
+            _connection, _sendBuffer, (uint)frame.Length, Constants.k_nSteamNetworkingSend_UnreliableNoNagle, out _);
         if (result == EResult.k_EResultOK || result == EResult.k_EResultIgnored) return;
         // A full send queue drops the frame instead of closing the session.
         if (result == EResult.k_EResultLimitExceeded)

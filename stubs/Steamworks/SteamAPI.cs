@@ -141,7 +141,7 @@ public enum EResult{k_EResultOK=1,k_EResultInvalidParam=8,k_EResultInvalidState=
 public enum ELobbyType{k_ELobbyTypeFriendsOnly=1}
 public enum EFriendFlags{k_EFriendFlagImmediate=4}
 public enum ESteamNetworkingConnectionState{k_ESteamNetworkingConnectionState_Connecting=1,k_ESteamNetworkingConnectionState_Connected=3,k_ESteamNetworkingConnectionState_ClosedByPeer,k_ESteamNetworkingConnectionState_ProblemDetectedLocally}
-public static class Constants{public const int k_nSteamNetworkingSend_ReliableNoNagle=9;}
+public static class Constants{public const int k_nSteamNetworkingSend_UnreliableNoNagle=1,k_nSteamNetworkingSend_ReliableNoNagle=9,k_nSteamNetworkConnectionInfoFlags_Relayed=16;}
 public record struct CSteamID(ulong m_SteamID){public ulong m_SteamID=m_SteamID;public override string ToString()=>""+m_SteamID;}
 public struct SteamAPICall_t{public ulong m_SteamAPICall;}
 public record struct HSteamNetConnection(uint m_HSteamNetConnection){public uint m_HSteamNetConnection=m_HSteamNetConnection;}
