@@ -2,7 +2,7 @@ using Xunit;
 
 namespace RoundsP2P.Tests;
 
-/// <summary>Job 1: the game starts with the plugin loaded by BepInEx, and the console's quit ends it cleanly.</summary>
+/// <summary>The game starts with the plugin loaded by BepInEx, and the console's quit ends it cleanly.</summary>
 public sealed class LoadTests
 {
     [Fact]

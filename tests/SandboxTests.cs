@@ -4,7 +4,7 @@ namespace RoundsP2P.Tests;
 
 public class SandboxTests
 {
-    // Job 8: the sandbox console, opened twice, renders Cyrillic through the plugin's fallback and gets its font back on close.
+    // The sandbox console, opened twice, renders Cyrillic through the plugin's fallback and gets its font back on close.
     [Fact]
     public void SandboxFontSmokeRendersCyrillicAndRestoresTheFont()
     {
